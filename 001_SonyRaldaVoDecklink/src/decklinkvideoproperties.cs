@@ -308,10 +308,12 @@ namespace Sony.RaldaVo.Decklink
             myOffLabel.Text = toffsetLabel;
             myOffBar.LargeChange = 10;
             myOffBar.SmallChange = 1;
+            myOffBar.Scroll += new EventHandler(HandleTimecodeOffsetChanged);
 
             myTolLabel.Text = ttoleranceLabel;
             myTolBar.LargeChange = 10;
             myTolBar.SmallChange = 1;
+            myTolBar.Scroll += new EventHandler(HandleTimecodeToleranceChanged);
 
             int top = 0;
             top = PlaceSliderControls(top, labelSize, myRecLabel, myRecBar, myRecBox);
