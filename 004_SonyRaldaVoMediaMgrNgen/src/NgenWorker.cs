@@ -2,7 +2,7 @@ namespace Sony.RaldaVo.MediaMgrNgen {
 	using System;
 	using log4net;
 	using Sony.RaldaVo.Kernel;
-	using Sony.RaldaVo.Kernel.Threading;
+	using Sony.RaldaVo.MediaMgrDiag;
 	using Sony.RaldaVo.Tools;
 	using Microsoft.Win32;
 	using System.Collections;
@@ -24,7 +24,7 @@ namespace Sony.RaldaVo.MediaMgrNgen {
 			m_deleteAssembliesOnly = deleteAssembliesOnly;
 		}
 
-		protected override WorkerCompleteEventArgs DoWork(bool cancelRequested, object genericArg) {
+		protected override WorkerCompleteEventArgs DoWork(object genericArg) {
 			WorkerCompleteEventArgs workerArgs = new WorkerCompleteEventArgs(null);
 			bool wasCancelled = false;
 
