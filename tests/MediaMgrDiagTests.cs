@@ -124,6 +124,21 @@ namespace Sony.RaldaVo.Tests
         }
 
         [Fact]
+        public void TheWindowThreadCanWaitForTheWorker()
+        {
+            Helpers.InstallMediaManager();
+            DiagnosticWorker worker = new DiagnosticWorker();
+            worker.Progress += delegate { };
+            Form context = new Form();
+            context.Show();
+            worker.Start(context, null);
+            // The worker's progress stays queued to this thread while it waits.
+            Assert.True(worker.WaitUntilDone(TimeSpan.FromSeconds(10)));
+            Application.DoEvents();
+            context.Close();
+        }
+
+        [Fact]
         public void ProgressValueStaysWithinItsBounds()
         {
             WorkerProgressEventArgs progress = new WorkerProgressEventArgs(10, 20, 30);
@@ -136,6 +151,7 @@ namespace Sony.RaldaVo.Tests
             progress.Max = 10;
             Assert.Equal(10, progress.Value);
             Assert.Equal(0, progress.PercentageDone);
+            Assert.Equal(50, new WorkerProgressEventArgs(0, 50000000, 25000000).PercentageDone);
         }
     }
 }

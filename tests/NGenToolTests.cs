@@ -63,6 +63,8 @@ namespace Sony.RaldaVo.Tests
         [Fact]
         public void PrintShowsTheCommandLinesAndRunsNothing()
         {
+            File.Copy(FullTarget, Path.Combine(Bin, "Copy{1}.dll"), true);
+            Assert.Contains("\"" + Path.Combine(Bin, "Copy{1}.dll") + "\"", Run("/print", "Copy{1}.dll"));
             string output = Run("/print", "/debug", Target);
             Assert.Equal("\"" + Path.Combine(Path.GetDirectoryName(typeof(int).Assembly.Location), "ngen.exe") + "\" -nologo -debug \"" + FullTarget + "\"", output.Trim());
 
@@ -77,6 +79,8 @@ namespace Sony.RaldaVo.Tests
             Run("/uninstall", Target);
             Assert.DoesNotContain("Error:", Run("/uninstall", Target));
             Assert.StartsWith("Error: the assembly is not installed", Run("/uninstall", "/showerrors", Target));
+            File.WriteAllText(Path.Combine(Bin, "notes{0}.dll"), "");
+            Assert.Equal("Error: not a .NET assembly: " + Path.Combine(Bin, "notes{0}.dll"), Run("/showerrors", "notes{0}.dll").Trim());
 
             string log = Path.Combine(Bin, "NGenTool.log");
             File.Delete(log);
@@ -100,6 +104,7 @@ namespace Sony.RaldaVo.Tests
             Assert.DoesNotContain("Installing", output);
 
             Assert.Contains("Assembly does not exist: '" + Path.Combine(Bin, "missing.dll") + "'", Run("missing.dll"));
+            Assert.Contains("Invalid command line option: '/x{0}'", Run("/x{0}"));
         }
     }
 }

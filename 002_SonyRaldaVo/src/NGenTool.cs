@@ -67,7 +67,7 @@ namespace Sony.RaldaVo
                 }
                 catch( Exception ex )
                 {
-                    tool.Inform( ex.ToString() );
+                    tool.Inform( "{0}", ex.ToString() );
                     tool.Inform( "" );
                     tool.PrintUsage();
                 }
@@ -303,7 +303,7 @@ namespace Sony.RaldaVo
                 tmp.Append('\"');
                 tmp.Append(' ');
                 tmp.Append(cmdLine);
-				Inform( tmp.ToString() );
+				Inform( "{0}", tmp.ToString() );
 			}
 
 			if( !PrintMode )
@@ -321,7 +321,7 @@ namespace Sony.RaldaVo
 				if( !SupressErrorMode
                 ||  !(line.StartsWith("Error:")) )
 				{
-					InformNL( line );
+					InformNL( "{0}", line );
 				}
 
                 proc.WaitForExit();

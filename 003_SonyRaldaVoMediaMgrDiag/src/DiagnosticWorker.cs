@@ -300,6 +300,9 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 					LogError("ERROR: Main class does not have proper init and terminate methods.");
 				}
 			}
+			else {
+				LogError("ERROR: Main class " + className + " was not found in the main assembly.");
+			}
 		}
 
 		/// <summary>

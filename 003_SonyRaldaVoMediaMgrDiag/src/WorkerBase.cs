@@ -152,8 +152,8 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 				m_currentState = WorkerState.Complete;
 			}
 			DispatchCompleteEvent(completeArgs);
-			DoEndInvokes();
 			m_workerCompleteEvent.Set();
+			DoEndInvokes();
 		}
 
 		/// <summary>
@@ -198,7 +198,9 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 				IAsyncResult asyncResult = (IAsyncResult)
 					m_delegateContext.BeginInvoke(Progress,
 												  new object[] { this, progressArgs  });
-				m_asyncResults.Add(asyncResult);
+				lock (m_asyncResults) {
+					m_asyncResults.Add(asyncResult);
+				}
 			}
 		}
 
@@ -210,7 +212,9 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 				IAsyncResult asyncResult = (IAsyncResult)
 					m_delegateContext.BeginInvoke(Complete,
 												  new object[] { this, completeArgs });
-				m_asyncResults.Add(asyncResult);
+				lock (m_asyncResults) {
+					m_asyncResults.Add(asyncResult);
+				}
 			}
 		}
 
@@ -225,26 +229,30 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 		}
 
 		private void DoEndInvokesIfPossible() {
-			while (m_asyncResults.Count > 0) {
-				IAsyncResult asyncResult = (IAsyncResult)m_asyncResults[0];
-				if (asyncResult.IsCompleted == false)
-					break;
-				try {
-					m_delegateContext.EndInvoke(asyncResult);
+			lock (m_asyncResults) {
+				while (m_asyncResults.Count > 0) {
+					IAsyncResult asyncResult = (IAsyncResult)m_asyncResults[0];
+					if (asyncResult.IsCompleted == false)
+						break;
+					try {
+						m_delegateContext.EndInvoke(asyncResult);
+					}
+					catch {
+					}
+					// Want to continue processing other end invokes.
+					m_asyncResults.RemoveAt(0);
 				}
-				catch {
-				}
-				// Want to continue processing other end invokes.
-				m_asyncResults.RemoveAt(0);
 			}
 		}
 
 		private void DoEndInvokes() {
-			foreach (IAsyncResult asyncResult in m_asyncResults) {
-				try {
-					m_delegateContext.EndInvoke(asyncResult);
-				}
-				catch (Exception) {
+			lock (m_asyncResults) {
+				foreach (IAsyncResult asyncResult in m_asyncResults) {
+					try {
+						m_delegateContext.EndInvoke(asyncResult);
+					}
+					catch (Exception) {
+					}
 				}
 			}
 		}

@@ -136,8 +136,8 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 				m_percentageDone = 0;
 				return;
 			}
-			m_percentageDone = (m_currentValue - m_minValue) * 100 /
-				(m_maxValue - m_minValue);
+			m_percentageDone = (int) ((long) (m_currentValue - m_minValue) * 100 /
+				(m_maxValue - m_minValue));
 		}
 	}
 }
