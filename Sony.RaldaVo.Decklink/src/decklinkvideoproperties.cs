@@ -76,7 +76,7 @@ namespace Sony.RaldaVo.Decklink
             return s;
         }
 
-        private DeviceMode DeviceMode = unchecked((DeviceMode)(-1));
+        private DeviceMode DeviceMode = (DeviceMode)(-1);
         private Settings mySettings = null;
 
         private class VideoFormatItem
@@ -648,7 +648,7 @@ namespace Sony.RaldaVo.Decklink
 
         private double FromPercentage(int val)
         {
-            return (double)(val) / 100.0;
+            return val / 100.0;
         }
 
         protected void ReadSettings(ISettingsEx settings)

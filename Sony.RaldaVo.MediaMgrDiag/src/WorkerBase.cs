@@ -195,7 +195,7 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 			if (Progress != null) {
 				// Take the opportunity to cleanup old async results.
 				DoEndInvokesIfPossible();
-				IAsyncResult asyncResult = (IAsyncResult)
+				IAsyncResult asyncResult =
 					m_delegateContext.BeginInvoke(Progress,
 												  new object[] { this, progressArgs  });
 				lock (m_asyncResults) {
@@ -209,7 +209,7 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 			if (Complete != null) {
 				// Take the opportunity to cleanup old async results.
 				DoEndInvokesIfPossible();
-				IAsyncResult asyncResult = (IAsyncResult)
+				IAsyncResult asyncResult =
 					m_delegateContext.BeginInvoke(Complete,
 												  new object[] { this, completeArgs });
 				lock (m_asyncResults) {
