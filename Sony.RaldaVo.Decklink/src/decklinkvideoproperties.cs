@@ -731,7 +731,7 @@ namespace Sony.RaldaVo.Decklink
 
         protected void WriteSettings(ISettingsEx settings)
         {
-            HandlerLock ignorePageDirty = myIgnoreSettingsMsgs.Lock();
+            HandlerLock ignoreSettingsMsgs = myIgnoreSettingsMsgs.Lock();
             try
             {
                 if (DeviceMode == DeviceMode.Preview)
@@ -798,9 +798,9 @@ namespace Sony.RaldaVo.Decklink
             }
             finally
             {
-                if (null != ignorePageDirty)
+                if (null != ignoreSettingsMsgs)
                 {
-                    ignorePageDirty.Dispose();
+                    ignoreSettingsMsgs.Dispose();
                 }
             }
         }

@@ -144,8 +144,8 @@ namespace Sony.RaldaVo
                 string workingDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 // Locate NGEN.EXE
-                string commonFiles = Path.GetDirectoryName(Type.GetType("System.Int32").Assembly.Location);
-                myNgenPath = Path.Combine( commonFiles, "ngen.exe" );
+                string frameworkDir = Path.GetDirectoryName(Type.GetType("System.Int32").Assembly.Location);
+                myNgenPath = Path.Combine( frameworkDir, "ngen.exe" );
                 if( !File.Exists(myNgenPath) )
                 {
                     BugOut("Failed to locate ngen.exe");
@@ -316,12 +316,12 @@ namespace Sony.RaldaVo
                 info.RedirectStandardOutput = true;
 
                 Process proc = Process.Start( info );
-                string line = proc.StandardOutput.ReadToEnd();
+                string output = proc.StandardOutput.ReadToEnd();
 
 				if( !SupressErrorMode
-                ||  !(line.StartsWith("Error:")) )
+                ||  !(output.StartsWith("Error:")) )
 				{
-					InformNL( "{0}", line );
+					InformNL( "{0}", output );
 				}
 
                 proc.WaitForExit();
