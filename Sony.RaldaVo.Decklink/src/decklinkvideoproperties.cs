@@ -186,15 +186,13 @@ namespace Sony.RaldaVo.Decklink
         // Add a video format to the list of formats the device supports.
         public void AddVideoConfigID(SDIVideoConfigID id)
         {
-            VideoFormatItem item = new VideoFormatItem(id);
-            myVideoFormatCombo.Items.Add(item);
+            myVideoFormatCombo.Items.Add(new VideoFormatItem(id));
         }
 
         // Add an audio format to the list of formats the device supports.
         public void AddAudioConfigID(SDIAudioConfigID id)
         {
-            AudioFormatItem item = new AudioFormatItem(id);
-            myAudioFormatCombo.Items.Add(item);
+            myAudioFormatCombo.Items.Add(new AudioFormatItem(id));
         }
 
         protected override void OnLoad(EventArgs args)

@@ -366,10 +366,7 @@ namespace Sony.RaldaVo.MediaMgrDiag {
 				InitializeMediaMgr();
 			}
 
-			WorkerCompleteEventArgs passBackArgs =
-				new WorkerCompleteEventArgs(null);
-
-			return passBackArgs;
+			return new WorkerCompleteEventArgs(null);
 		}
 	}
 }
